@@ -827,4 +827,40 @@ namespace ZangHuaAccessibilityMod
             EndCreditsReader.OnAlphaTextInit(__instance, __args);
         }
     }
+
+    /// <summary>
+    /// Hands every story command to EndCreditsReader before it runs. Each command type declares
+    /// its own DoCommand, so every concrete type derived from AdvCommand is patched.
+    /// </summary>
+    [HarmonyLib.HarmonyPatch]
+    internal static class AdvCommandPatch
+    {
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        {
+            Type commandType = HarmonyLib.AccessTools.TypeByName("Utage.AdvCommand");
+            if (commandType == null)
+            {
+                yield break;
+            }
+
+            foreach (Type type in HarmonyLib.AccessTools.AllTypes())
+            {
+                if (type.IsAbstract || !type.IsSubclassOf(commandType))
+                {
+                    continue;
+                }
+
+                MethodInfo method = HarmonyLib.AccessTools.DeclaredMethod(type, "DoCommand");
+                if (method != null)
+                {
+                    yield return method;
+                }
+            }
+        }
+
+        private static void Prefix(object __instance)
+        {
+            EndCreditsReader.OnAdvCommand(__instance);
+        }
+    }
 }

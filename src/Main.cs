@@ -16,6 +16,108 @@ using Object = UnityEngine.Object;
 
 namespace ZangHuaAccessibilityMod
 {
+    [BepInPlugin("ZangHuaAccessibilityMod", "ZangHuaAccessibilityMod", "1.0.0")]
+    public class Main : BaseUnityPlugin
+    {
+        internal static ManualLogSource Log;
+
+        private BottomMenuNavigator _bottomMenuNavigator;
+        private MainMenuNavigator _mainMenuNavigator;
+        private SettingsNavigator _settingsNavigator;
+        private NameInputNavigator _nameInputNavigator;
+        private UiFocusReader _uiFocusReader;
+
+        private void Awake()
+        {
+            Log = Logger;
+            ScreenReader.Initialize();
+            DialogTextReader.Initialize();
+            _bottomMenuNavigator = new BottomMenuNavigator();
+            _mainMenuNavigator = new MainMenuNavigator();
+            _settingsNavigator = new SettingsNavigator();
+            _nameInputNavigator = new NameInputNavigator();
+            _uiFocusReader = new UiFocusReader();
+            ApplyPatches();
+            SceneManager.sceneLoaded += OnSceneLoaded;
+            Log.LogInfo("Accessibility mod loaded.");
+        }
+
+        /// <summary>
+        /// Each patch class is applied on its own, so one whose target this game build lacks is
+        /// logged and skipped while the others still apply.
+        /// </summary>
+        private static void ApplyPatches()
+        {
+            Harmony harmony = new Harmony("ZangHuaAccessibilityMod");
+            foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Main).Assembly))
+            {
+                if (type.GetCustomAttributes(typeof(HarmonyPatch), false).Length == 0) continue;
+                try
+                {
+                    harmony.CreateClassProcessor(type).Patch();
+                }
+                catch (Exception ex)
+                {
+                    Log.LogWarning("Patch " + type.Name + " was not applied: " + ex.Message);
+                }
+            }
+        }
+
+        private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+        {
+            _bottomMenuNavigator.Reset();
+            _mainMenuNavigator.Reset();
+            _settingsNavigator.Reset();
+            _nameInputNavigator.Reset();
+            _uiFocusReader.Reset();
+            MessagePanelReader.Reset();
+            SelectionReader.Reset();
+            UiReturnRestorer.Reset();
+            EndCreditsReader.Reset();
+            DialogTextReader.Initialize();
+        }
+
+        /// <summary>
+        /// The readers are tried in priority order; a reader runs only while none before it is
+        /// active, so one key press drives one screen.
+        /// </summary>
+        private void Update()
+        {
+            _bottomMenuNavigator.HandleHotkey();
+            UpdateReaders();
+            UiReturnRestorer.Update();
+            EndCreditsReader.Update();
+        }
+
+        private void UpdateReaders()
+        {
+            MessagePanelReader.Update();
+            if (MessagePanelReader.IsActive) return;
+            _settingsNavigator.Update();
+            if (_settingsNavigator.IsActive) return;
+            _nameInputNavigator.Update();
+            if (_nameInputNavigator.IsActive) return;
+            _bottomMenuNavigator.Update();
+            if (_bottomMenuNavigator.IsActive) return;
+            SelectionReader.Update();
+            if (SelectionReader.IsActive) return;
+            _mainMenuNavigator.Update();
+            if (_mainMenuNavigator.IsActive) return;
+            _uiFocusReader.Update();
+        }
+
+        private void LateUpdate()
+        {
+            if (MessagePanelReader.IsActive) MessagePanelReader.LateUpdate();
+            else if (_settingsNavigator.IsActive) _settingsNavigator.LateUpdate();
+            else if (_nameInputNavigator.IsActive) _nameInputNavigator.LateUpdate();
+            else if (_bottomMenuNavigator.IsActive) _bottomMenuNavigator.LateUpdate();
+            else if (SelectionReader.IsActive) SelectionReader.LateUpdate();
+            else if (_mainMenuNavigator.IsActive) _mainMenuNavigator.LateUpdate();
+            else _uiFocusReader.LateUpdate();
+        }
+    }
+
     /// <summary>
     /// The target method is resolved at runtime by name, so the patch tracks whichever
     /// message-window type the loaded game provides.
@@ -118,7 +220,7 @@ namespace ZangHuaAccessibilityMod
             return value as string;
         }
 
-        private static string Clean(string text)
+        internal static string Clean(string text)
         {
             if (string.IsNullOrWhiteSpace(text)) return string.Empty;
             // The lazy match removes each tag separately. For example, "<b>A</b>\\nB" becomes "A
@@ -183,13 +285,13 @@ namespace ZangHuaAccessibilityMod
             {
                 object raw = lode.Invoke(command, null);
                 string rawText = raw as string;
-                if (!string.IsNullOrWhiteSpace(rawText)) return UiLabelReader.Clean(rawText);
+                if (!string.IsNullOrWhiteSpace(rawText)) return DialogTextReader.Clean(rawText);
             }
 
             object rowData = GetMemberValue(command, "RowData");
             object strings = GetMemberValue(rowData, "Strings");
             string[] array = strings as string[];
-            if (array != null) return UiLabelReader.Clean(string.Join(" ", array));
+            if (array != null) return DialogTextReader.Clean(string.Join(" ", array));
             return string.Empty;
         }
 
