@@ -9,16 +9,10 @@ namespace UnityEngine.UI
 {
     public class CanvasRenderer
     {
-        private float _alpha = 1f;
-
+        /// <summary>Nothing fades in the stand-in, so every graphic is fully opaque.</summary>
         public float GetAlpha()
         {
-            return _alpha;
-        }
-
-        public void SetAlpha(float alpha)
-        {
-            _alpha = alpha;
+            return 1f;
         }
     }
 

@@ -100,8 +100,7 @@ namespace Utage
 
     public enum UiStatus
     {
-        Default,
-        HideMessageWindow
+        Default
     }
 
     public class AdvUiManager : MonoBehaviour
