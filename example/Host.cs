@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -41,7 +42,7 @@ namespace Example
             else if (command == "alpha") StandInGame.RunCommand(new AdvCommandAlphaText(new StringGridRow("AlphaText", argument)));
             else if (command == "choices") done = StandInGame.ShowChoices(parts);
             else if (command == "panel") StandInGame.OpenPanel(argument);
-            else if (command == "dialog" && parts.Length >= 2 && parts.Length <= 4) StandInGame.OpenDialog(parts[0], SubArray(parts, 1));
+            else if (command == "dialog" && parts.Length >= 2 && parts.Length <= 4) StandInGame.OpenDialog(parts[0], parts.Skip(1).ToArray());
             else if (command == "key" && Enum.TryParse(argument, out key)) StandIn.PressKey(key);
             else if (command == "type") done = TypeText(argument);
             else if (command == "wait" && float.TryParse(argument, out seconds)) frames = (int)Math.Round(seconds * 60f);
@@ -61,13 +62,6 @@ namespace Example
             if (input == null) return false;
             input.text = text;
             return true;
-        }
-
-        private static string[] SubArray(string[] parts, int start)
-        {
-            string[] result = new string[parts.Length - start];
-            Array.Copy(parts, start, result, 0, result.Length);
-            return result;
         }
     }
 }

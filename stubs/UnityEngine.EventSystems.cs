@@ -17,10 +17,7 @@ namespace UnityEngine.EventSystems
     {
         public BaseEventData(EventSystem eventSystem)
         {
-            currentInputModule = eventSystem;
         }
-
-        public EventSystem currentInputModule { get; private set; }
     }
 
     public interface ISubmitHandler

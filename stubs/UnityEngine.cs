@@ -78,11 +78,6 @@ namespace UnityEngine
             return !(x == y);
         }
 
-        public static implicit operator bool(Object obj)
-        {
-            return obj != null;
-        }
-
         public override bool Equals(object other)
         {
             return ReferenceEquals(this, other);
