@@ -108,7 +108,7 @@ namespace Tests
         {
             string[] said = Said("screen credits", "alpha 那一年的春天，花开得很早。", "wait 2");
             Assert.Equal(18, said.Length);
-            Assert.Equal("制作组：零创游戏·青行灯工作室《葬花》制作组", said[0]);
+            Assert.Equal("协力：白鹭、青松", said[1]);
             Assert.Equal("产品顾问：青松 HD", said[15]);
             Assert.Equal("特别鸣谢：每一位玩家", said[16]);
             Assert.Equal("那一年的春天，花开得很早。", said[17]);

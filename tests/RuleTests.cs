@@ -147,7 +147,7 @@ namespace Tests
             Assert.Equal(new[] { "花开得很早。" }, Said("alpha 纪明：你好", "alpha 返回", "alpha 花开得很早。", "alpha 花开得很早。"));
             string[] said = Said("alpha FIN");
             Assert.Equal(16, said.Length);
-            Assert.Equal("制作组：零创游戏·青行灯工作室《葬花》制作组", said[0]);
+            Assert.Equal("协力：白鹭、青松", said[1]);
         }
     }
 }
