@@ -679,7 +679,7 @@ namespace ZangHuaAccessibilityMod
             CanvasGroup[] groups = graphic.GetComponentsInParent<CanvasGroup>(false);
             for (int i = 0; i < groups.Length; i++)
             {
-                if (groups[i].alpha <= 0.01f)
+                if (groups[i].enabled && groups[i].alpha <= 0.01f)
                 {
                     return false;
                 }

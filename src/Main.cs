@@ -583,14 +583,15 @@ namespace ZangHuaAccessibilityMod
             }
 
             Button open = FindOpenButton();
-            if (open != null)
+            if (open != null && Time.unscaledTime >= _nextOpenAttemptTime)
             {
                 if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(open.gameObject);
                 // After clicking open, the next attempt waits 0.2 s and the retry window is cut to
-                // 0.6 s from now, giving the menu time to appear.
+                // 0.6 s from now, giving the menu time to appear. A later click never lengthens
+                // the window, so a button that stays visible does not keep the search going.
                 open.onClick.Invoke();
                 _nextOpenAttemptTime = Time.unscaledTime + 0.2f;
-                _retryUntil = Time.unscaledTime + 0.6f;
+                _retryUntil = Math.Min(_retryUntil, Time.unscaledTime + 0.6f);
             }
             else if (_openAttemptCount < 4 && Time.unscaledTime >= _nextOpenAttemptTime)
             {

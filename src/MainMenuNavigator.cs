@@ -225,8 +225,9 @@ namespace ZangHuaAccessibilityMod
 
             EventSystem eventSystem = EnsureEventSystem();
             // Gives a starting focus only when nothing is selected, so an existing selection is
-            // left alone.
-            if (_items.Count > 0 && eventSystem != null && eventSystem.currentSelectedGameObject == null)
+            // left alone. A pending arrow move gives its own focus instead, so item 0 is neither
+            // announced first nor stepped over.
+            if (_items.Count > 0 && eventSystem != null && eventSystem.currentSelectedGameObject == null && _pendingDirection == 0)
             {
                 // Inside the suppression window item 0 is focused and marked as announced without
                 // speaking, so no later pass reads it aloud either.

@@ -198,15 +198,18 @@ namespace ZangHuaAccessibilityMod
 
             if (item.Button != null)
             {
+                // When the button is already selected, the EventSystem's submit for the same key
+                // has clicked it, so it is not clicked a second time here.
+                bool submittedByEventSystem = EventSystem.current != null && EventSystem.current.currentSelectedGameObject == item.Button.gameObject;
                 if (EventSystem.current != null)
                 {
                     EventSystem.current.SetSelectedGameObject(item.Button.gameObject);
                 }
                 NativeUiFeedback.NotifyFocus(item.Button.gameObject);
                 Main.Log.LogInfo("Name input submit: 确认");
-                // The game's click handlers run directly, bypassing any pointer or submit event
-                // routing.
-                item.Button.onClick.Invoke();
+                // Otherwise the game's click handlers run directly, bypassing any pointer or
+                // submit event routing.
+                if (!submittedByEventSystem) item.Button.onClick.Invoke();
             }
         }
 

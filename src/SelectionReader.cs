@@ -182,9 +182,9 @@ namespace ZangHuaAccessibilityMod
             }
 
             _currentIndex = 0;
-            // Clearing this lets the next announce check read the first item again if focus moves
-            // to it.
-            _lastAnnounced = null;
+            // The first item is spoken with the count below, so the next announce check does not
+            // read it again and cut the count off.
+            _lastAnnounced = ActiveItems[0].Selectable.gameObject;
             if (EventSystem.current != null)
             {
                 EventSystem.current.SetSelectedGameObject(ActiveItems[0].Selectable.gameObject);
@@ -351,6 +351,8 @@ namespace ZangHuaAccessibilityMod
                 if (selectable == null || selectable.gameObject == null || !selectable.gameObject.activeInHierarchy || !selectable.IsActive() || !selectable.IsInteractable())
                 {
                     ActiveItems.RemoveAt(i);
+                    // An option removed before the current one shifts it down by one.
+                    if (i < _currentIndex) _currentIndex--;
                 }
             }
 

@@ -322,9 +322,14 @@ namespace ZangHuaAccessibilityMod
             // Rescans first so that moves act on the controls as they are now, not as they were up
             // to 0.2 s ago.
             Refresh();
-            // Wrap can land on an empty group; ClampToValidGroup then skips forward to the next
-            // group that has entries.
-            _groupIndex = Wrap(_groupIndex + direction, GroupCount);
+            // Steps on in the same direction past empty groups, so Page Up can move back past a
+            // group with no usable entries. ClampToValidGroup only acts when every group is empty.
+            for (int attempts = 0; attempts < GroupCount; attempts++)
+            {
+                _groupIndex = Wrap(_groupIndex + direction, GroupCount);
+                FillGroupItems(GetCurrentGroup());
+                if (_groupItems.Count > 0) break;
+            }
             _indexInGroup = 0;
             ClampToValidGroup();
             AnnounceGroup();
@@ -480,7 +485,11 @@ namespace ZangHuaAccessibilityMod
 
             if (item.Toggle != null)
             {
-                return StripAfterComma(item.Label) + "，" + GetToggleState(item.Toggle);
+                // The two mode toggles keep the mode wording that AddConfigItems gives them.
+                string name = StripAfterComma(item.Label);
+                if (name == "画面模式") return name + "，" + (item.Toggle.isOn ? "全屏" : "窗口模式");
+                if (name == "快进模式") return name + "，" + (item.Toggle.isOn ? "跳过全部" : "跳过已读");
+                return name + "，" + GetToggleState(item.Toggle);
             }
 
             if (item.Group == SettingGroup.Language)

@@ -1,5 +1,6 @@
 using System.Linq;
 using HarmonyLib;
+using UnityEngine.UI;
 using Xunit;
 using static Tests.Play;
 
@@ -36,7 +37,7 @@ namespace Tests
         [Fact]
         public void StoryChoicesAreAnnouncedAndNavigated()
         {
-            Assert.Equal("出现 3 个选项。当前：去河边", Said("screen story", "choices 去河边|回家|等待")[0]);
+            Assert.Equal(new[] { "出现 3 个选项。当前：去河边" }, Said("screen story", "choices 去河边|回家|等待"));
             Assert.Equal(new[] { "等待", "去河边" }, Said("key UpArrow", "key DownArrow"));
             Said("key RightArrow");
             Assert.Equal(Labelled("去河边"), Selected);
@@ -53,6 +54,10 @@ namespace Tests
             Assert.Contains("[Tolk] 返回剧情", output);
             Assert.DoesNotContain("[Game] 界面已隐藏", output);
             Assert.Equal(new[] { "未找到底部菜单" }, Said("screen credits", "key BackQuote", "wait 1").Where(line => line == "未找到底部菜单"));
+            // An open-menu button whose bar never becomes usable ends the search too.
+            Said("screen story");
+            foreach (Button button in Named("BottomBar").GetComponentsInChildren<Button>(true)) button.interactable = false;
+            Assert.Contains("未找到底部菜单", Said("key BackQuote", "wait 1"));
         }
 
         [Fact]
@@ -66,9 +71,9 @@ namespace Tests
         public void SettingsAreGroupedAndAdjusted()
         {
             Assert.Equal(new[] { "语言，简体中文" }, Said("screen story", "screen settings"));
-            Assert.Equal(new[] { "设置类型：画面", "画面模式，关闭", "画面模式，开启", "分辨率，1920x1080", "分辨率，1280x720" },
+            Assert.Equal(new[] { "设置类型：画面", "画面模式，窗口模式", "画面模式，全屏", "分辨率，1920x1080", "分辨率，1280x720" },
                 Said("key PageDown", "key RightArrow", "key DownArrow", "key LeftArrow"));
-            Assert.Equal(new[] { "设置类型：选项", "快进模式，关闭", "设置类型：声音", "总音量，50%", "总音量，55%" }, Said("key PageDown", "key PageDown", "key RightArrow"));
+            Assert.Equal(new[] { "设置类型：选项", "快进模式，跳过已读", "设置类型：声音", "总音量，50%", "总音量，55%" }, Said("key PageDown", "key PageDown", "key RightArrow"));
             Assert.Equal(new[] { "设置类型：中断语音", "播放语音时隐藏文本框，关闭", "设置类型：底部命令", "重置设置" }, Said("key PageDown", "key PageDown"));
         }
 

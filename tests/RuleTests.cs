@@ -74,8 +74,8 @@ namespace Tests
             Said("screen story", "screen settings");
             Named("HideOnVoice").GetComponent<Toggle>().interactable = false;
             Assert.Equal(new[] { "语言，繁体中文" }, Said("key RightArrow"));
-            Assert.Equal(new[] { "设置类型：画面", "画面模式，关闭", "分辨率，1920x1080", "分辨率，1920x1080" }, Said("key PageDown", "key DownArrow", "key RightArrow"));
-            Assert.Equal(new[] { "设置类型：选项", "快进模式，关闭", "遇到选项停止快进，开启", "遇到选项停止快进，开启", "遇到选项停止快进，关闭", "遇到选项停止快进，关闭" },
+            Assert.Equal(new[] { "设置类型：画面", "画面模式，窗口模式", "分辨率，1920x1080", "分辨率，1920x1080" }, Said("key PageDown", "key DownArrow", "key RightArrow"));
+            Assert.Equal(new[] { "设置类型：选项", "快进模式，跳过已读", "遇到选项停止快进，开启", "遇到选项停止快进，开启", "遇到选项停止快进，关闭", "遇到选项停止快进，关闭" },
                 Said("key PageDown", "key DownArrow", "key RightArrow", "key LeftArrow", "key LeftArrow"));
             Named("MasterVolume").GetComponent<Slider>().value = 0.98f;
             Named("BgmVolume").GetComponent<Slider>().value = 0.02f;

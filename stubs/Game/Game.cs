@@ -386,8 +386,6 @@ public static class StandInGame
         input.placeholder = MakeText("Placeholder", input.transform, 960f, 600f, "请输入名字");
         MakeButton("ConfirmButton", root.transform, 960f, 420f, "确认", () =>
         {
-            // A confirm that arrives after the screen has closed is ignored.
-            if (!root.activeSelf) return;
             Print("名字：" + input.text);
             root.SetActive(false);
         });
