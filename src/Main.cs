@@ -216,8 +216,7 @@ namespace ZangHuaAccessibilityMod
 
         private static string GetStringProperty(object instance, string propertyName)
         {
-            object value = GetProperty(instance, propertyName);
-            return value as string;
+            return GetProperty(instance, propertyName) as string;
         }
 
         internal static string Clean(string text)
@@ -283,14 +282,12 @@ namespace ZangHuaAccessibilityMod
             // is rebuilt from RowData.Strings joined with spaces.
             if (lode != null && lode.GetParameters().Length == 0)
             {
-                object raw = lode.Invoke(command, null);
-                string rawText = raw as string;
+                string rawText = lode.Invoke(command, null) as string;
                 if (!string.IsNullOrWhiteSpace(rawText)) return DialogTextReader.Clean(rawText);
             }
 
             object rowData = GetMemberValue(command, "RowData");
-            object strings = GetMemberValue(rowData, "Strings");
-            string[] array = strings as string[];
+            string[] array = GetMemberValue(rowData, "Strings") as string[];
             if (array != null) return DialogTextReader.Clean(string.Join(" ", array));
             return string.Empty;
         }

@@ -147,8 +147,7 @@ namespace ZangHuaAccessibilityMod
 
         private static void CaptureSelections(object manager)
         {
-            List<GameObject> items = GetItems(manager);
-            CaptureSelectionObjects(items, false);
+            CaptureSelectionObjects(GetItems(manager), false);
         }
 
         private static void CaptureSelectionObjects(List<GameObject> items, bool restored)
@@ -377,8 +376,7 @@ namespace ZangHuaAccessibilityMod
             List<GameObject> result = new List<GameObject>();
             // Reads the manager's Items through reflection, public or not. Any entry that is not a
             // GameObject is skipped.
-            object itemsObject = GetProperty(manager, "Items");
-            System.Collections.IEnumerable enumerable = itemsObject as System.Collections.IEnumerable;
+            System.Collections.IEnumerable enumerable = GetProperty(manager, "Items") as System.Collections.IEnumerable;
             if (enumerable == null)
             {
                 return result;

@@ -370,8 +370,7 @@ namespace ZangHuaAccessibilityMod
             {
                 // Options is read through reflection and IList rather than the typed list. A
                 // missing or empty list makes the key do nothing.
-                object options = typeof(Dropdown).GetProperty("options").GetValue(item.Dropdown, null);
-                IList optionList = options as IList;
+                IList optionList = typeof(Dropdown).GetProperty("options").GetValue(item.Dropdown, null) as IList;
                 int count = optionList != null ? optionList.Count : 0;
                 if (count > 0)
                 {
