@@ -153,14 +153,8 @@ namespace ZangHuaAccessibilityMod
         {
             for (int i = 0; i < _selectables.Count; i++)
             {
-                // A selectable destroyed since the last refresh is skipped, as HasComponent does.
-                if (_selectables[i] == null) continue;
-                MonoBehaviour[] behaviours = _selectables[i].GetComponentsInChildren<MonoBehaviour>(false);
-                for (int j = 0; j < behaviours.Length; j++)
-                {
-                    MonoBehaviour behaviour = behaviours[j];
-                    if (behaviour != null && behaviour.GetType().FullName == "Utage.AdvUguiSelection") return true;
-                }
+                // HasComponent also skips a selectable destroyed since the last refresh.
+                if (HasComponent(_selectables[i], "Utage.AdvUguiSelection")) return true;
             }
             return false;
         }
